@@ -1,0 +1,8 @@
+namespace RaltaNex.Launcher.ViewModels;
+
+public enum LauncherPage
+{
+    Home,
+    Repair,
+    Settings
+}
