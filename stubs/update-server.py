@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the RaltaNex update server: `update-server.py PORT FOLDER`, see the README and DESIGN.md."""
+"""Stand-in for the RaltaNex update server: `update-server.py PORT FOLDER`, see the README."""
 import hashlib, http.server, json, pathlib, sys
 
 mod = pathlib.Path(sys.argv[2], "mod")
@@ -33,7 +33,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
         except (OSError, KeyError, StopIteration):
             return self.send_error(404)
         self.send_response(200)
-        self.send_header("Content-Length", str(len(body)))
         self.end_headers()
         self.wfile.write(body)
 

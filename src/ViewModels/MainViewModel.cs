@@ -32,10 +32,9 @@ public sealed class MainViewModel : INotifyPropertyChanged, IProgress<LauncherPr
     public AsyncRelayCommand SaveSettingsCommand { get; }
     public LauncherSnapshot Snapshot { get; private set; } = new(null, "", "", default, false, false, "");
     public LauncherProgress? Progress { get; private set; }
-    public LauncherPage CurrentPage { get; private set; }
     public string GamePath { get; set; } = "";
     public bool CloseAfterLaunch { get; set; }
-    public int PageIndex => (int)CurrentPage;
+    public int PageIndex { get; private set; }
     public string PrimaryActionText => new[] { "Prüfen", "Aktualisieren", "Launcher-Update", "Spielen" }[(int)Snapshot.RecommendedAction];
 
     public Task LoadAsync() => RunAsync(async token =>
@@ -103,7 +102,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IProgress<LauncherPr
 
     private void Show(LauncherPage page)
     {
-        CurrentPage = page;
+        PageIndex = (int)page;
         Changed();
     }
 
