@@ -53,7 +53,9 @@ public sealed class LauncherController(
     }
 
     public Task RepairAsync(FileVerificationResult verification, IProgress<LauncherProgress> progress, CancellationToken cancellationToken) =>
-        ForEachFileAsync(verification.MissingOrInvalidFiles, progress, file => updates.DownloadAsync(
+        ForEachFileAsync(verification.MissingOrInvalidFiles, progress, file => Path.IsPathRooted(file.Path) || file.Path.Split('/', '\\').Contains("..")
+            ? throw new InvalidDataException($"Ungültiger Dateipfad: {file.Path}")
+            : updates.DownloadAsync(
             new Uri(new Uri(Settings.ApiBaseUrl), "files/" + file.Path), file.Sha256, Path.Combine(Settings.ModPath, file.Path), null, cancellationToken));
 
     public Task ClearCacheAsync(CancellationToken cancellationToken) => Task.Run(() => cacheService.Clear(Settings.ModPath), cancellationToken);

@@ -94,7 +94,7 @@ public sealed class LauncherSelfUpdater(HttpClient httpClient)
 
     public async Task ApplyAsync(Uri apiUri, LauncherAppManifest manifest, IProgress<LauncherProgress> progress, CancellationToken cancellationToken)
     {
-        var targetPath = Path.Combine(AppContext.BaseDirectory, manifest.FileName);
+        var targetPath = Path.Combine(AppContext.BaseDirectory, Path.GetFileName(manifest.FileName));
         await _updates.DownloadAsync(new Uri(apiUri, "launcher/" + manifest.FileName), manifest.Sha256, targetPath, targetPath + ".old", cancellationToken);
         progress.Report(new LauncherProgress(manifest.FileName, 1, 1));
     }
